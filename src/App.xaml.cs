@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AskaFriend;
+
+public partial class App : Application
+{
+}

@@ -196,8 +196,8 @@ public partial class MainWindow : Window
         var dialog = new OpenFolderDialog { Title = "Vyber složku hry ASKA" };
         if (dialog.ShowDialog() == true)
         {
-            // _gamePath is set even when validation fails, but the install button stays disabled
-            // in that case. It may remain enabled from an earlier valid path, though.
+            // _gamePath is set even when validation fails, but the install button is then disabled,
+            // also when an earlier valid path had enabled it.
             _gamePath = dialog.FolderName;
             GamePathTextBox.Text = dialog.FolderName;
             Log($"Vybráno: {dialog.FolderName}");
@@ -212,6 +212,7 @@ public partial class MainWindow : Window
             {
                 SetStatus("sharedassets0.assets nenalezen!", false);
                 Log($"CHYBA: {_patcher.GetAssetsPath(dialog.FolderName)} neexistuje");
+                InstallButton.IsEnabled = false;
             }
         }
     }

@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     private const string GameName = "ASKA";
     private const string Author = "Valdazo";
     private string? _gamePath;
-    private Newtonsoft.Json.Linq.JObject? _patchData;
+    private JObject? _patchData;
     private readonly string _exeDirectory;
     private readonly GameDetector _gameDetector;
     private readonly AskaPatcher _patcher;
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         {
             // The file's format is checked by content, not by its .dat extension. A .dat that
             // fails the check is skipped, not reported.
-            if (!Services.GtpkReader.IsGtpkFile(f)) continue;
+            if (!GtpkReader.IsGtpkFile(f)) continue;
             dataFile = f;
             break;
         }
@@ -103,10 +103,10 @@ public partial class MainWindow : Window
             Log($"Patch: {Path.GetFileName(dataFile)}");
 
             string json;
-            if (Services.GtpkReader.IsGtpkFile(dataFile))
+            if (GtpkReader.IsGtpkFile(dataFile))
             {
                 Log("Dešifruji patch data...");
-                json = Services.GtpkReader.ReadPatchData(dataFile);
+                json = GtpkReader.ReadPatchData(dataFile);
             }
             else
             {
@@ -115,19 +115,19 @@ public partial class MainWindow : Window
 
             // A parse or decryption failure leaves _patchData null, which keeps Install a no-op
             // even if a game path is picked later.
-            _patchData = Newtonsoft.Json.Linq.JObject.Parse(json);
+            _patchData = JObject.Parse(json);
 
             // "translations" may be an object or an array; any other shape counts as 0 texts
             // rather than failing.
             var translations = _patchData["translations"];
             var transCount = 0;
-            if (translations is Newtonsoft.Json.Linq.JObject tobj) transCount = tobj.Count;
-            else if (translations is Newtonsoft.Json.Linq.JArray tarr) transCount = tarr.Count;
+            if (translations is JObject tobj) transCount = tobj.Count;
+            else if (translations is JArray tarr) transCount = tarr.Count;
 
-            var fontPatches = _patchData["font_patches"] as Newtonsoft.Json.Linq.JObject;
+            var fontPatches = _patchData["font_patches"] as JObject;
             // Missing font sections count as 0, so a patch without font data still loads.
-            var assetsPatchCount = (fontPatches?["assets_patches"] as Newtonsoft.Json.Linq.JArray)?.Count ?? 0;
-            var ressPatchCount = (fontPatches?["ress_patches"] as Newtonsoft.Json.Linq.JArray)?.Count ?? 0;
+            var assetsPatchCount = (fontPatches?["assets_patches"] as JArray)?.Count ?? 0;
+            var ressPatchCount = (fontPatches?["ress_patches"] as JArray)?.Count ?? 0;
 
             TranslationInfoText.Text = $"Český překlad ({transCount} textů) | {Author}";
             Log($"Překladů: {transCount}");

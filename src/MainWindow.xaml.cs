@@ -69,12 +69,12 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task LoadPatchAndDetectGame()
     {
-        var jsonFiles = Directory.GetFiles(_exeDirectory, "*.dat")
+        var datFiles = Directory.GetFiles(_exeDirectory, "*.dat")
             .Where(f => !Path.GetFileName(f).StartsWith("ASKA_CZ_Preklad.", StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
         string? dataFile = null;
-        foreach (var f in jsonFiles)
+        foreach (var f in datFiles)
         {
             // The file's format is checked by content, not by its .dat extension. A .dat that
             // fails the check is skipped, not reported.

@@ -94,10 +94,10 @@ namespace AskaFriend.Services
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
                 return false;
 
-            var gamePath = Path.Combine(path, exeName);
+            var exePath = Path.Combine(path, exeName);
             // Any one of three signs counts as an install: the named exe, a matching "<exe
             // name>_Data" folder, or any "*_Data" folder with an exe of the same base name.
-            if (File.Exists(gamePath))
+            if (File.Exists(exePath))
                 return true;
 
             // Also check for data folder (might be called Game_Data or GameName_Data)
